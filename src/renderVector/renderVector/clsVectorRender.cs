@@ -99,7 +99,7 @@ namespace torveZa
                     break;
                 }
                 string[] sA = sRec.Split(',');
-                if (sA.GetLength(0) > 2)
+                if (sA.GetLength(0) > 3)
                 {
                     Color myColour = Color.Red;
                     int iC = Convert.ToInt32(sA[1]);
@@ -545,6 +545,7 @@ namespace torveZa
                         }
                         if ((pixArray != null) && (iNodes > 1))
                         {
+                            Array.Resize(ref pixArray, iNodes);
                             if (!bReadyToFill)
                             {
                                 g.FillPolygon(myBrush, pixArray);
