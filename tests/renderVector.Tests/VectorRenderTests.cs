@@ -35,7 +35,7 @@ namespace renderVector.Tests
             return Overlay(sName, new Dictionary<string, byte[]> { { "1L.PMM", pmm.Bytes() } }, "1L.PMM");
         }
 
-        // a road (theme 4) ring of two segments at 1004..1020, a grass (theme 1) ring at 980..996
+        // a road (theme 4) ring of two segments at 1004..1020, a grass (theme 1) ring at 980..996; 2L.PMM is listed, not in the BAG
         private string AreaOverlay(string sName)
         {
             PmmWriter l = new PmmWriter();
@@ -45,7 +45,7 @@ namespace renderVector.Tests
             PmmWriter a = new PmmWriter();
             a.Area(4, 4, 0, 1004, 1004, 1020, 1020, i1, i2);
             a.Area(1, 12, 0, 980, 980, 996, 996, i3);
-            return Overlay(sName, new Dictionary<string, byte[]> { { "1A.PMM", a.Bytes() }, { "1L.PMM", l.Bytes() } }, "1A.PMM");
+            return Overlay(sName, new Dictionary<string, byte[]> { { "1A.PMM", a.Bytes() }, { "1L.PMM", l.Bytes() } }, "1A.PMM", "2L.PMM");
         }
 
         // a white 200x200 Bitmap centred on 1000,1000
@@ -94,6 +94,8 @@ namespace renderVector.Tests
         {
             string sGRP = AreaOverlay("AREAS");
             Bitmap bmp = Draw(new clsVectorRender(), sGRP, 0.4);
+            new FileStream(Path.Combine(_sData, "temp", "vector", "AREAS+1L.PMM"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            new FileStream(Path.ChangeExtension(sGRP, "BAG"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             AssertColour(255, 204, 153, bmp, 130, 70);
             AssertColour(204, 255, 204, bmp, 70, 130);
             Assert.Equal(0, Inked(bmp, new Rectangle(0, 0, 40, 30)));
@@ -158,8 +160,13 @@ namespace renderVector.Tests
             PmmWriter l = new PmmWriter();
             l.Line(1, 0, 1, 0, 990, 1000, 20, 0);
             OverlayWriter.Write(Path.Combine(sMaps, "SUB"), "SUB", _dExt, false, new Dictionary<string, byte[]> { { "1L.PMM", l.Bytes() } }, "1L.PMM");
-            string sGRP = OverlayWriter.Write(sMaps, "TOP", _dExt, false, new Dictionary<string, byte[]>(), "SUB.GRP");
-            AssertColour(128, 128, 128, Draw(new clsVectorRender(), sGRP, 0.4), 100, 100);
+            PmmWriter lTop = new PmmWriter();
+            lTop.Line(2, 255, 1, 1, 980, 1010, 40, 0);
+            string sGRP = OverlayWriter.Write(sMaps, "TOP", _dExt, false, new Dictionary<string, byte[]> { { "1L.PMM", lTop.Bytes() } }, "SUB.GRP", "1L.PMM");
+            File.WriteAllLines(Path.ChangeExtension(sGRP, "COL"), new[] { "0,0,0,255,4" });
+            Bitmap bmp = Draw(new clsVectorRender(), sGRP, 0.4);
+            AssertColour(128, 128, 128, bmp, 100, 100);
+            AssertColour(0, 0, 255, bmp, 100, 75);
         }
 
         [Fact]

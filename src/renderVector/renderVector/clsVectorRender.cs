@@ -159,6 +159,7 @@ namespace torveZa
                     pmpBAG rAtt = new pmpBAG(brBAG);
                     if (rAtt.filename.Length == 0)
                     {
+                        brBAG.Close();
                         return ""; // no data
                     }
                     else if (rAtt.filename == sMMfile)
@@ -518,6 +519,7 @@ namespace torveZa
                                             }
                                             iNodes = iNodes + iSegs2;
                                         }
+                                        brSeg.Close();
                                     }
                                     else bDontDraw = true;
                                 }
@@ -1081,6 +1083,7 @@ namespace torveZa
                                 if (File.Exists(sTemp))
                                 {
                                     DrawVectorOverlay(bmp, sTemp, dX, dY, dScale, false);
+                                    LoadOverlayStyles(sGRP);
                                 }
                             }
                         }
