@@ -117,13 +117,13 @@ namespace torveZa
         private bool isGroupInWindow(BinaryReader brGRP, dPoint WinMin, dPoint WinMax)
         {
             brGRP.BaseStream.Seek(0, SeekOrigin.Begin);
-            pmpGroup iGrp = new pmpGroup(brGRP);
-            if (iGrp.GRPtype != 0)
+            pmpGroup mapGrp = new pmpGroup(brGRP);
+            if (mapGrp.GRPtype != 0)
             {
                 brGRP.BaseStream.Seek(0, SeekOrigin.Begin);
                 return true;
             }
-            if (iGrp.dptMax.dX > WinMin.dX && iGrp.dptMin.dX < WinMax.dX && iGrp.dptMax.dY > WinMin.dY && iGrp.dptMin.dY < WinMax.dY)
+            if (mapGrp.dptMax.dX > WinMin.dX && mapGrp.dptMin.dX < WinMax.dX && mapGrp.dptMax.dY > WinMin.dY && mapGrp.dptMin.dY < WinMax.dY)
             {
                 return true;
             }
@@ -188,72 +188,72 @@ namespace torveZa
         }
         private bool isPolylineOnScreen(Point[] pixArray, int iNodes)
         {
-            bool iLeftX = false, iLeftY = false, iNegX = false, iPosX = false, iNegY = false, iPosY = false;
+            bool bInX = false, bInY = false, bNegX = false, bPosX = false, bNegY = false, bPosY = false;
             if (pixArray[0].X < 0)
             {
-                iNegX = true;
+                bNegX = true;
             }
             else if (pixArray[0].X > _winPixSize.X)
             {
-                iPosX = true;
+                bPosX = true;
             }
             else
             {
-                iLeftX = true;
+                bInX = true;
             }
             if (pixArray[0].Y < 0)
             {
-                iNegY = true;
+                bNegY = true;
             }
             else if (pixArray[0].Y > _winPixSize.Y)
             {
-                iPosY = true;
+                bPosY = true;
             }
             else
             {
-                iLeftY = true;
+                bInY = true;
             }
-            if ((iLeftX) && (iLeftY))
+            if ((bInX) && (bInY))
             {
                 return true;
             }
             for (int i = 1; i < iNodes; i++)
             {
-                if (!iLeftX)
+                if (!bInX)
                 {
-                    if (iNegX)
+                    if (bNegX)
                     {
                         if (pixArray[i].X > 0)
                         {
-                            iLeftX = true;
+                            bInX = true;
                         }
                     }
-                    if (iPosX)
+                    if (bPosX)
                     {
                         if (pixArray[i].X < _winPixSize.X)
                         {
-                            iLeftX = true;
+                            bInX = true;
                         }
                     }
                 }
-                if (!iLeftY)
+                if (!bInY)
                 {
-                    if (iNegY)
+                    if (bNegY)
                     {
                         if (pixArray[i].Y > 0)
                         {
-                            iLeftY = true;
+                            bInY = true;
                         }
                     }
-                    if (iPosY)
+                    if (bPosY)
                     {
                         if (pixArray[i].Y < _winPixSize.Y)
                         {
-                            iLeftY = true;
+                            bInY = true;
                         }
                     }
                 }
-                if ((iLeftX) && (iLeftY))
+                if ((bInX) && (bInY))
                 {
                     return true;
                 }
@@ -262,79 +262,79 @@ namespace torveZa
         }
         private bool isPolylineInWindow(Point[] pixArray, int iNodes, Point pixWinMin, Point pixWinMax)
         {
-            bool iLeftX = false, iLeftY = false, iNegX = false, iPosX = false, iNegY = false, iPosY = false;
+            bool bInX = false, bInY = false, bNegX = false, bPosX = false, bNegY = false, bPosY = false;
             if (pixArray[0].X < pixWinMin.X)
             {
-                iNegX = true;
+                bNegX = true;
             }
             else if (pixArray[0].X > pixWinMax.X)
             {
-                iPosX = true;
+                bPosX = true;
             }
             else
             {
-                iLeftX = true;
+                bInX = true;
             }
             if (pixArray[0].Y < pixWinMin.Y)
             {
-                iNegY = true;
+                bNegY = true;
             }
             else if (pixArray[0].Y > pixWinMax.Y)
             {
-                iPosY = true;
+                bPosY = true;
             }
             else
             {
-                iLeftY = true;
+                bInY = true;
             }
-            if ((iLeftX) && (iLeftY))
+            if ((bInX) && (bInY))
             {
                 return true;
             }
             for (int i = 1; i < iNodes; i++)
             {
-                if (!iLeftX)
+                if (!bInX)
                 {
-                    if (iNegX)
+                    if (bNegX)
                     {
                         if (pixArray[i].X > pixWinMin.X)
                         {
-                            iLeftX = true;
+                            bInX = true;
                         }
                     }
-                    if (iPosX)
+                    if (bPosX)
                     {
                         if (pixArray[i].X < pixWinMax.X)
                         {
-                            iLeftX = true;
+                            bInX = true;
                         }
                     }
                 }
-                if (!iLeftY)
+                if (!bInY)
                 {
-                    if (iNegY)
+                    if (bNegY)
                     {
                         if (pixArray[i].Y > pixWinMin.Y)
                         {
-                            iLeftY = true;
+                            bInY = true;
                         }
                     }
-                    if (iPosY)
+                    if (bPosY)
                     {
                         if (pixArray[i].Y < pixWinMax.Y)
                         {
-                            iLeftY = true;
+                            bInY = true;
                         }
                     }
                 }
-                if ((iLeftX) && (iLeftY))
+                if ((bInX) && (bInY))
                 {
                     return true;
                 }
             }
             return false;
         }
-        private void ApplyOSstyleBrush(mmEntityHeader mmHead, ref SolidBrush svBrush, ref bool bSurplessPoly)
+        private void ApplyOSstyleBrush(mmEntityHeader mmHead, ref SolidBrush svBrush, ref bool bSuppressPoly)
         {
             Color myColour = new Color();
             switch (mmHead.inxFeatureCode)
@@ -412,10 +412,10 @@ namespace torveZa
                     }
                     break;
                 case 255:
-                    bSurplessPoly = true;
+                    bSuppressPoly = true;
                     break;
                 case 254:
-                    bSurplessPoly = true;
+                    bSuppressPoly = true;
                     break;
                 default:
                     myColour = Color.FromArgb(255, 255, 204);
@@ -599,18 +599,18 @@ namespace torveZa
         private Point[] pixArray;
         private void ScalePointarray(Point[] ptArray)
         {
-            for (int iPOints = 0; iPOints <= ptArray.Length - 1; iPOints++)
+            for (int iPoint = 0; iPoint <= ptArray.Length - 1; iPoint++)
             {
-                ptArray[iPOints].X = ptArray[iPOints].X / 2;
-                ptArray[iPOints].Y = ptArray[iPOints].Y / 2;
+                ptArray[iPoint].X = ptArray[iPoint].X / 2;
+                ptArray[iPoint].Y = ptArray[iPoint].Y / 2;
             }
         }
         private void ptArrayMove(Point[] ptArray, Point pOrigin)
         {
-            for (int iPOints = 0; iPOints <= ptArray.GetLength(0) - 1; iPOints++)
+            for (int iPoint = 0; iPoint <= ptArray.GetLength(0) - 1; iPoint++)
             {
-                ptArray[iPOints].X = pOrigin.X + ptArray[iPOints].X;
-                ptArray[iPOints].Y = pOrigin.Y + ptArray[iPOints].Y;
+                ptArray[iPoint].X = pOrigin.X + ptArray[iPoint].X;
+                ptArray[iPoint].Y = pOrigin.Y + ptArray[iPoint].Y;
             }
         }
         private void AddToReport(string sLine)
@@ -1115,7 +1115,7 @@ namespace torveZa
             }
             return true;
         }
-        private int pickle(dPoint BoxMin, dPoint BoxMax, dPoint pt1, dPoint pt2)
+        private int isSegmentInBox(dPoint BoxMin, dPoint BoxMax, dPoint pt1, dPoint pt2)
         {
             //Liang-Barsky algorithm
             double x1, y1, x2, y2, xmin, xmax, ymin, ymax, t0 = 0d, t1 = 1d;
@@ -1240,7 +1240,7 @@ namespace torveZa
                             int iFoundAtSeg = 0;
                             for (Int16 i = 1; i < iSegs; i++)
                             {
-                                if (pickle(WinMin, WinMax, dptArray[i - 1], dptArray[i]) == 1)
+                                if (isSegmentInBox(WinMin, WinMax, dptArray[i - 1], dptArray[i]) == 1)
                                 {
                                     bFound = true;
                                     bDataPointFound = true;
