@@ -42,9 +42,8 @@ namespace torveZa
             {
                 this.dptMin = new dPoint();
                 this.dptMax = new dPoint();
-                byte[] b;
-                b = br.ReadBytes(40);
-                this.sName = System.Text.Encoding.Unicode.GetString(b, 0, 40);
+                byte[] b = br.ReadBytes(40);
+                this.sName = Encoding.Unicode.GetString(b, 0, 40);
                 int zeroPos = sName.IndexOf('\0');
                 if (zeroPos > -1)
                 {
@@ -74,9 +73,8 @@ namespace torveZa
 
         public pmpBAG(BinaryReader br)
         {
-            byte[] b;
-            b = br.ReadBytes(20);
-            this.filename = System.Text.Encoding.ASCII.GetString(b, 0, 20);
+            byte[] b = br.ReadBytes(20);
+            this.filename = Encoding.ASCII.GetString(b, 0, 20);
             this.filename = this.filename.Trim();
             int zeroPos = filename.IndexOf('\0');
             if (zeroPos > -1)

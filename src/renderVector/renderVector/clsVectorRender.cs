@@ -129,13 +129,11 @@ namespace torveZa
             }
             return false;
         }
-        private void DrawGRPExtents(System.Drawing.Graphics g, pmpGroup mapGrp)
+        private void DrawGRPExtents(Graphics g, pmpGroup mapGrp)
         {
             Pen myPen = new Pen(Color.Red);
-            Point minpt = new Point();
-            minpt = m2pix(mapGrp.dptMin);
-            Point maxpt = new Point();
-            maxpt = m2pix(mapGrp.dptMax);
+            Point minpt = m2pix(mapGrp.dptMin);
+            Point maxpt = m2pix(mapGrp.dptMax);
             Rectangle r = new Rectangle(minpt.X, maxpt.Y, maxpt.X - minpt.X, minpt.Y - maxpt.Y);
             g.DrawRectangle(myPen, r);
             g.DrawLine(myPen, r.Left, r.Bottom, r.Right, r.Top);
@@ -178,10 +176,10 @@ namespace torveZa
             }
             else
             {
-                string sFile = System.IO.Path.GetDirectoryName(sBAG) + "\\" + sMMfile;
+                string sFile = Path.GetDirectoryName(sBAG) + "\\" + sMMfile;
                 if (File.Exists(sFile))
                 {
-                    System.IO.File.Copy(sFile, sTemp);
+                    File.Copy(sFile, sTemp);
                 }
             }
             return sTemp;
@@ -427,9 +425,9 @@ namespace torveZa
         {
             try
             {
-                Pen myPen = new Pen(System.Drawing.Color.Gray);
+                Pen myPen = new Pen(Color.Gray);
                 myPen.Width = 1;
-                SolidBrush myBrush = new SolidBrush(System.Drawing.Color.PaleGreen);
+                SolidBrush myBrush = new SolidBrush(Color.PaleGreen);
                 FileStream fsLn = new FileStream(sMMfile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 BinaryReader brLn = new BinaryReader(fsLn);
                 mmFileHeader fHeader = new mmFileHeader(brLn);
@@ -591,7 +589,7 @@ namespace torveZa
                 if (sFile == mi.sOverlay)
                 {
                     svPen.Color = mi.cColor;
-                    svPen.Width = (float)mi.iwidth;
+                    svPen.Width = mi.iwidth;
                     iSym = mi.iSym;
                 }
             }
@@ -897,13 +895,10 @@ namespace torveZa
                     {
                         case 3:
                             mmTextHeader mmText = new mmTextHeader(brLn);
-                            byte[] uTmp;
-                            uTmp = brLn.ReadBytes(mmHead.ilen - 20);
+                            byte[] uTmp = brLn.ReadBytes(mmHead.ilen - 20);
                             string sText = System.Text.Encoding.ASCII.GetString(uTmp, 0, mmHead.ilen - 20);
-                            Point pixCen = new Point();
-                            pixCen = m2pix(mmText.cPT);
-                            double dtmp = Convert.ToDouble(mmText.iHgt) / 10d;
-                            int itmp = m2pix(dtmp);
+                            Point pixCen = m2pix(mmText.cPT);
+                            int itmp = m2pix(mmText.iHgt / 10d);
                             if (!(pelritoUtils.isPC()))
                             {
                                 itmp = itmp / 2;
