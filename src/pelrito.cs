@@ -34,13 +34,11 @@ namespace pelrito
         }
         public static double asRads(double dDegs)
         {
-            double dRads = dDegs / 57.29577951308232;
-            return dRads;
+            return dDegs / 57.29577951308232;
         }
         public static double asDegs(double dRads)
         {
-            double dDegs = dRads * 57.29577951308232;
-            return dDegs;
+            return dRads * 57.29577951308232;
         }
         public static string getAppPath()
         {
@@ -74,11 +72,11 @@ namespace pelrito
         }
         public static string GetSetting(string strSetting, string strSettingFile)
         {
-            if (File.Exists(strSettingFile) == false) return ""; ;
-            StreamReader dataReader3 = new StreamReader(strSettingFile);
-            string strData_master = dataReader3.ReadToEnd();
-            dataReader3.Close();
-            return ExtractJSONfield(strSetting, strData_master);
+            if (File.Exists(strSettingFile) == false) return "";
+            StreamReader dataReader = new StreamReader(strSettingFile);
+            string strData = dataReader.ReadToEnd();
+            dataReader.Close();
+            return ExtractJSONfield(strSetting, strData);
         }
 
         public static bool DeleteFile(string sTarget)
@@ -162,29 +160,29 @@ namespace pelrito
         }
         public static float ToFloat(string sVal)
         {
-            float d2f = 0;
+            float fRes = 0;
             try
             {
                 if (sVal == "") return 0;
-                d2f = Convert.ToSingle(sVal);
+                fRes = Convert.ToSingle(sVal);
             }
             catch
             {
             }
-            return d2f;
+            return fRes;
         }
         public static int ToInt(string sVal)
         {
-            int d2i = 0;
+            int iRes = 0;
             try
             {
                 if (sVal == "") return 0;
-                d2i = Convert.ToInt32(sVal);
+                iRes = Convert.ToInt32(sVal);
             }
             catch
             {
             }
-            return d2i;
+            return iRes;
         }
 
 
@@ -313,7 +311,7 @@ namespace pelrito
                 File.Copy(sSource, sTarget, true);
                 return true;
             }
-            catch { };
+            catch { }
             return false;
         }
         
